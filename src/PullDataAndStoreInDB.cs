@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Net.Http;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using Microsoft.Azure.WebJobs;
 using Microsoft.Extensions.Logging;
@@ -20,7 +21,7 @@ namespace AzureConsumptionDashboard
         /// Six-field CRON with seconds first: fires once a day at 00:00:00 in the host's time zone.
         /// </summary>
         [FunctionName("AzureConsumptionFunction")]
-        public static async void Run([TimerTrigger("0 0 0 * * *")]TimerInfo myTimer, ILogger log)
+        public static async Task Run([TimerTrigger("0 0 0 * * *")]TimerInfo myTimer, ILogger log)
         {
             log.LogInformation($"\n\n********************************* \n  BEGIN OF THE FUNCTION EXECUTION \n*********************************");
             
@@ -80,6 +81,7 @@ namespace AzureConsumptionDashboard
             // on it staying valid for the whole loop.
             foreach (var subscriptionId in subscription_ids)
             {
+                response_content = "";
                 //API Request for daily consumption
                 string request_URL_Daily_Azure_Consumption = Parameters.URL_GET_DAILY_AZURE_CONSUMPTION_BY_SUBSCRIPTION_ID + subscriptionId;
 
@@ -93,8 +95,8 @@ namespace AzureConsumptionDashboard
                 //Fetch Daily consumption
                 using (var client = new HttpClient())
                 {
-                    // response_content is shared with the token step and earlier loop passes, and
-                    // it is only overwritten when the read succeeds.
+                    // response_content is cleared for each subscription, so a failed fetch
+                    // leaves no earlier body behind.
                     try
                     {
                         client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", access_credentials.access_token);
@@ -153,9 +155,9 @@ namespace AzureConsumptionDashboard
                                                         Cost) 
                                   VALUES (@ResourceId,@UsageDate,@CustomerName,@AdvisorMpnId,@BillingMpnId,@PrimaryDomain,@SubscriptionId,@ResourceGroup,@InstanceData,@Tags,@MeterCategory,@MeterSubCategory,@MeterName,@MeterRegion,@Quantity,@Unit,@SourceCurrency,@TargetCurrency,@RRP,@Cost)";
                         // The pattern matches runs of '{' followed by runs of '}', so every brace
-                        // is removed: {"env":"prod"} becomes "env":"prod". A null Tags throws
-                        // here.
-                        string tags = Regex.Replace(item.Tags, @"{*}*", "");
+                        // is removed: {"env":"prod"} becomes "env":"prod". A null Tags is
+                        // stored as an empty string.
+                        string tags = Regex.Replace(item.Tags ?? string.Empty, @"{*}*", "");
 
                         // Read again for every line. Each insert opens and disposes its own
                         // connection.
