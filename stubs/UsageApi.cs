@@ -1,0 +1,70 @@
+// Stand-in for the usage API: its token endpoint and its detailed usage endpoint, serving the usage
+// lines of a data file.
+using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Web;
+
+namespace Stubs
+{
+    public class UsageApi
+    {
+        const string DetailedPath = "/api/v2/microsoftcsp/azure/detailed/";
+        readonly HttpListener listener = new HttpListener();
+        readonly HashSet<string> tokens = new HashSet<string>();
+        readonly string clientId, clientSecret;
+        readonly JsonArray lines;
+
+        public UsageApi(string clientId, string clientSecret, string dataFile, int port)
+        {
+            this.clientId = clientId;
+            this.clientSecret = clientSecret;
+            lines = JsonNode.Parse(File.ReadAllText(dataFile)).AsArray();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            _ = Serve();
+        }
+
+        async Task Serve()
+        {
+            while (true)
+            {
+                var ctx = await listener.GetContextAsync();
+                var form = HttpUtility.ParseQueryString(await new StreamReader(ctx.Request.InputStream).ReadToEndAsync());
+                var path = ctx.Request.Url.AbsolutePath;
+                var auth = ctx.Request.Headers["Authorization"] ?? "";
+                var body = "";
+                if (path == "/core/connect/token" && form["grant_type"] == "client_credentials" && form["scope"] == "rhipeapi"
+                    && form["client_id"] == clientId && form["client_secret"] == clientSecret)
+                {
+                    var token = Guid.NewGuid().ToString("N");
+                    tokens.Add(token);
+                    body = new JsonObject { ["access_token"] = token, ["expires_in"] = 3600, ["token_type"] = "Bearer" }.ToJsonString();
+                }
+                else if (path == "/core/connect/token")
+                {
+                    ctx.Response.StatusCode = 400;
+                    body = "{\"error\": \"invalid_client\"}";
+                }
+                else if (path.StartsWith(DetailedPath) && auth.StartsWith("Bearer ") && tokens.Contains(auth.Substring(7)))
+                {
+                    var items = new JsonArray();
+                    var subscriptionId = path.Substring(DetailedPath.Length);
+                    for (var day = DateTimeOffset.Parse(form["StartDate"]).Date; day <= DateTimeOffset.Parse(form["EndDate"]).Date; day = day.AddDays(1))
+                        foreach (var line in lines.Where(l => (string)l["SubscriptionId"] == subscriptionId))
+                        {
+                            var item = line.DeepClone();
+                            item["UsageDate"] = day;
+                            items.Add(item);
+                        }
+                    body = new JsonObject { ["UsageLineItems"] = items, ["Token"] = null }.ToJsonString();
+                }
+                else
+                    ctx.Response.StatusCode = path.StartsWith(DetailedPath) ? 401 : 404;
+                ctx.Response.ContentType = "application/json";
+                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+                ctx.Response.Close();
+            }
+        }
+    }
+}
