@@ -34,23 +34,31 @@ namespace Stubs
                 var path = ctx.Request.Url.AbsolutePath;
                 var auth = ctx.Request.Headers["Authorization"] ?? "";
                 var body = "";
-                if (path == "/core/connect/token" && form["grant_type"] == "client_credentials" && form["scope"] == "rhipeapi"
-                    && form["client_id"] == clientId && form["client_secret"] == clientSecret)
+                if (path == "/core/connect/token")
                 {
-                    var token = Guid.NewGuid().ToString("N");
-                    tokens.Add(token);
-                    body = new JsonObject { ["access_token"] = token, ["expires_in"] = 3600, ["token_type"] = "Bearer" }.ToJsonString();
+                    if (form["grant_type"] == "client_credentials" && form["scope"] == "rhipeapi"
+                        && form["client_id"] == clientId && form["client_secret"] == clientSecret)
+                    {
+                        var token = Guid.NewGuid().ToString("N");
+                        tokens.Add(token);
+                        body = new JsonObject { ["access_token"] = token, ["expires_in"] = 3600, ["token_type"] = "Bearer" }.ToJsonString();
+                    }
+                    else
+                    {
+                        ctx.Response.StatusCode = 400;
+                        body = "{\"error\": \"invalid_client\"}";
+                    }
                 }
-                else if (path == "/core/connect/token")
-                {
-                    ctx.Response.StatusCode = 400;
-                    body = "{\"error\": \"invalid_client\"}";
-                }
-                else if (path.StartsWith(DetailedPath) && auth.StartsWith("Bearer ") && tokens.Contains(auth.Substring(7)))
+                else if (!path.StartsWith(DetailedPath))
+                    ctx.Response.StatusCode = 404;
+                else if (!auth.StartsWith("Bearer ") || !tokens.Contains(auth.Substring(7)))
+                    ctx.Response.StatusCode = 401;
+                else
                 {
                     var items = new JsonArray();
                     var subscriptionId = path.Substring(DetailedPath.Length);
-                    for (var day = DateTimeOffset.Parse(form["StartDate"]).Date; day <= DateTimeOffset.Parse(form["EndDate"]).Date; day = day.AddDays(1))
+                    var endDate = DateTimeOffset.Parse(form["EndDate"]).Date;
+                    for (var day = DateTimeOffset.Parse(form["StartDate"]).Date; day <= endDate; day = day.AddDays(1))
                         foreach (var line in lines.Where(l => (string)l["SubscriptionId"] == subscriptionId))
                         {
                             var item = line.DeepClone();
@@ -59,8 +67,6 @@ namespace Stubs
                         }
                     body = new JsonObject { ["UsageLineItems"] = items, ["Token"] = null }.ToJsonString();
                 }
-                else
-                    ctx.Response.StatusCode = path.StartsWith(DetailedPath) ? 401 : 404;
                 ctx.Response.ContentType = "application/json";
                 await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
                 ctx.Response.Close();
