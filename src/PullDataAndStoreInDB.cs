@@ -56,8 +56,8 @@ namespace AzureConsumptionDashboard
             //Fetch Access Token
             using (var client = new HttpClient())
             {
-                // A failure is only logged. response_content then keeps its empty initial value
-                // when it is parsed below.
+                // A failure is logged and ends the run, as no request can be made without the
+                // token.
                 try
                 {
                     client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
@@ -70,6 +70,7 @@ namespace AzureConsumptionDashboard
                     log.LogInformation($"Exception in Line --- 53");
                     log.LogInformation($"Message" + ex.Message);
                     log.LogInformation($"!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
+                    throw;
                 }
 
             }

@@ -41,15 +41,17 @@ namespace AzureConsumptionDashboard.Tests
                 {
                     ["SubscriptionIDs"] = "[\"sub-a\",\"sub-b\"]",
                     ["ClientID"] = "client",
+                    ["ClientSecret"] = "secret",
                     ["AccessTokenURL"] = $"http://127.0.0.1:{apiPort}/core/connect/token",
                     ["DailyConsumptionURL"] = $"http://127.0.0.1:{apiPort}/api/v2/microsoftcsp/azure/detailed/",
                     ["sqldb_connection"] = $"Server=127.0.0.1,{sqlPort};User ID=sa;Password=x",
                 };
-                Run("secret");
+                Run();
             }
 
-            // Starts the program as its own process with --now, and returns what it logged.
-            public string Run(string clientSecret)
+            // Starts the program as its own process with --now, one setting changed if given, and
+            // returns what it logged.
+            public string Run(string name = null, string value = null)
             {
                 var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "AzureConsumptionDashboard.dll")}\" --now")
                 {
@@ -57,14 +59,15 @@ namespace AzureConsumptionDashboard.Tests
                 };
                 foreach (var setting in settings)
                     start.Environment[setting.Key] = setting.Value;
-                start.Environment["ClientSecret"] = clientSecret;
+                if (name != null)
+                    start.Environment[name] = value;
                 using var program = Process.Start(start);
                 var output = program.StandardOutput.ReadToEnd();
                 program.WaitForExit();
                 return output;
             }
 
-            static int FreePort()
+            public static int FreePort()
             {
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
@@ -117,13 +120,17 @@ namespace AzureConsumptionDashboard.Tests
         }
 
         [Fact]
-        public void WrongClientSecretStoresNoRowsAndLogsTheErrors()
+        public void FailedRequestsStoreNoRowsAndAreLogged()
         {
             var before = standIns.Rows().Count;
-            var output = standIns.Run("wrong");
-            Assert.Equal(before, standIns.Rows().Count);
+            var output = standIns.Run("ClientSecret", "wrong");
             Assert.Contains("Response Contains NO DATA !", output);
             Assert.Contains("Exception in Line --- 165", output);
+            // Without a token endpoint the run ends as failed.
+            output = standIns.Run("AccessTokenURL", $"http://127.0.0.1:{StandIns.FreePort()}/core/connect/token");
+            Assert.Contains("Exception in Line --- 53", output);
+            Assert.Contains("(Failed", output);
+            Assert.Equal(before, standIns.Rows().Count);
         }
     }
 }
