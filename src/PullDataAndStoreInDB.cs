@@ -96,13 +96,14 @@ namespace AzureConsumptionDashboard
                 //Fetch Daily consumption
                 using (var client = new HttpClient())
                 {
-                    // response_content is cleared for each subscription, so a failed fetch
-                    // leaves no earlier body behind.
+                    // response_content is cleared for each subscription, so a failed fetch, or
+                    // an answer with an error status, leaves no body to parse.
                     try
                     {
                         client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", access_credentials.access_token);
                         client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                         HttpResponseMessage response = client.PostAsync(request_URL_Daily_Azure_Consumption, new FormUrlEncodedContent(daily_consumption_body_params)).Result;
+                        response.EnsureSuccessStatusCode();
                         response_content = response.Content.ReadAsStringAsync().Result;
                         // Only logged. Parsing and the insert loop still run on the empty content.
                         if (string.IsNullOrEmpty(response_content))

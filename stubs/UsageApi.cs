@@ -49,7 +49,8 @@ namespace Stubs
                         body = "{\"error\": \"invalid_client\"}";
                     }
                 }
-                else if (!path.StartsWith(DetailedPath))
+                // An unknown path, or a subscription that no usage line names.
+                else if (!path.StartsWith(DetailedPath) || !lines.Any(l => (string)l["SubscriptionId"] == path.Substring(DetailedPath.Length)))
                     ctx.Response.StatusCode = 404;
                 else if (!auth.StartsWith("Bearer ") || !tokens.Contains(auth.Substring(7)))
                     ctx.Response.StatusCode = 401;

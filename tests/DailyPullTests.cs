@@ -39,7 +39,8 @@ namespace AzureConsumptionDashboard.Tests
                 new SqlServer(Db, sqlPort);
                 settings = new Dictionary<string, string>
                 {
-                    ["SubscriptionIDs"] = "[\"sub-a\",\"sub-b\"]",
+                    // sub-x is unknown to the usage API: its fetch fails, and the next one goes on.
+                    ["SubscriptionIDs"] = "[\"sub-a\",\"sub-x\",\"sub-b\"]",
                     ["ClientID"] = "client",
                     ["ClientSecret"] = "secret",
                     ["AccessTokenURL"] = $"http://127.0.0.1:{apiPort}/core/connect/token",
@@ -124,7 +125,7 @@ namespace AzureConsumptionDashboard.Tests
         {
             var before = standIns.Rows().Count;
             var output = standIns.Run("ClientSecret", "wrong");
-            Assert.Contains("Response Contains NO DATA !", output);
+            Assert.Contains("Exception in Line --- 85", output);
             Assert.Contains("Exception in Line --- 165", output);
             // Without a token endpoint the run ends as failed.
             output = standIns.Run("AccessTokenURL", $"http://127.0.0.1:{StandIns.FreePort()}/core/connect/token");
