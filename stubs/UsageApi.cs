@@ -34,6 +34,8 @@ namespace Stubs
                 var path = ctx.Request.Url.AbsolutePath;
                 var auth = ctx.Request.Headers["Authorization"] ?? "";
                 var body = "";
+                // The lines of the subscription that the path names: none for an unknown path or subscription.
+                var subscriptionLines = lines.Where(l => path == DetailedPath + (string)l["SubscriptionId"]).ToList();
                 if (path == "/core/connect/token")
                 {
                     if (form["grant_type"] == "client_credentials" && form["scope"] == "rhipeapi"
@@ -49,18 +51,16 @@ namespace Stubs
                         body = "{\"error\": \"invalid_client\"}";
                     }
                 }
-                // An unknown path, or a subscription that no usage line names.
-                else if (!path.StartsWith(DetailedPath) || !lines.Any(l => (string)l["SubscriptionId"] == path.Substring(DetailedPath.Length)))
+                else if (subscriptionLines.Count == 0)
                     ctx.Response.StatusCode = 404;
                 else if (!auth.StartsWith("Bearer ") || !tokens.Contains(auth.Substring(7)))
                     ctx.Response.StatusCode = 401;
                 else
                 {
                     var items = new JsonArray();
-                    var subscriptionId = path.Substring(DetailedPath.Length);
                     var endDate = DateTimeOffset.Parse(form["EndDate"]).Date;
                     for (var day = DateTimeOffset.Parse(form["StartDate"]).Date; day <= endDate; day = day.AddDays(1))
-                        foreach (var line in lines.Where(l => (string)l["SubscriptionId"] == subscriptionId))
+                        foreach (var line in subscriptionLines)
                         {
                             var item = line.DeepClone();
                             item["UsageDate"] = day;
