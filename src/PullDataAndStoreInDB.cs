@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Azure.WebJobs;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using Environment = System.Environment;
 
 namespace AzureConsumptionDashboard
 {
@@ -25,7 +24,6 @@ namespace AzureConsumptionDashboard
         {
             log.LogInformation($"\n\n********************************* \n  BEGIN OF THE FUNCTION EXECUTION \n*********************************");
             
-            var http_client = new HttpClient();
             string response_content = "";
             AccessCredentials access_credentials = new AccessCredentials();
             DailyCosumption usage_line_items = new DailyCosumption();
